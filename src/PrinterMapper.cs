@@ -88,305 +88,315 @@ namespace DraleRia
         {
             // Must happen before ValidateLicense, because the licence lookup uses this path.
             programfilespath = System.Environment.ExpandEnvironmentVariables(programfilespath);
+            System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
             if (ValidateLicense())
             {
-                // The path is expanded only when it holds a '%', so environment-variable paths
-                // such as %TEMP% can be used in the config.
-                if (LoggingPath.Contains("%")) { LoggingPath = System.Environment.ExpandEnvironmentVariables(LoggingPath); }
-
-                debug = new LogWriter("\r\nPrinterMapper Started", LoggingPath);
-
-                // The outer loop always ends after one pass, because NetworkFullyAvailable is set
-                // true unconditionally at the end of it. Only the inner site loop actually waits.
-                while (NetworkFullyAvailable != true)
-                {
-                    if (WaitForSite == "1")
-                    {
-                        if (Logging == "1") { debug.LogWrite("Waiting for AD", LoggingPath); }
-                        // Polls once a second until the computer's AD site can be resolved. There
-                        // is no upper limit, so logon is held for as long as AD cannot be reached.
-                        while (SiteAvailable != true)
-                        {
-                            try
-                            {
-                                site = ActiveDirectorySite.GetComputerSite();
-                                // A returned site with an empty name is treated as not yet
-                                // available. In that case no sleep happens, so the loop retries
-                                // immediately.
-                                if (site.Name != "")
-                                {
-                                    SiteAvailable = true;
-                                    if (Logging == "1") { debug.LogWrite("AD Available", LoggingPath); }
-                                }
-                            }
-                            catch
-                            {
-                                if (Logging == "1") { debug.LogWrite("Waiting for Site", LoggingPath); }
-                                Thread.Sleep(1000);
-                            }
-                        }
-                    }
-                    NetworkFullyAvailable = true;
-                }
-
-                PrincipalContext context;
-
-                try
-                {
-                    // Explicit credentials are used only when either Username or Password is set.
-                    // When both are empty, the context runs under the current logon identity.
-                    if (username == "" && password == "")
-                    {
-                        context = new PrincipalContext(ContextType.Domain, PrinterMapper.DC, PrinterMapper.Domain);
-                    }
-                    else
-                    {
-                        context = new PrincipalContext(ContextType.Domain, PrinterMapper.DC, PrinterMapper.Domain, username, password);
-                    }
-
-                    var principal = new ComputerPrincipal(context)
-                    {
-                        Name = Environment.MachineName
-                    };
-
-                    var searcher = new PrincipalSearcher(principal);
-
-                    // If the search returns several matches, the last one wins. If it returns
-                    // none, distinguishedName stays empty, and every OU filter then fails to
-                    // match.
-                    foreach (var result in searcher.FindAll())
-                    {
-                        PrinterMapper.distinguishedName = result.DistinguishedName;
-
-                        if (Logging == "1") { debug.LogWrite("distinguished name: " + PrinterMapper.distinguishedName, LoggingPath); }
-                        // GetHostEntry("") resolves the local host. The FQDN it returns is the
-                        // same value FilterComputer compares against for type DNS.
-                        if (Logging == "1") { debug.LogWrite("DNS Name: " + System.Net.Dns.GetHostEntry("").HostName, LoggingPath); }
-                    }
-
-                    var principal2 = new UserPrincipal(context)
-                    {
-                        Name = Environment.UserName
-                    };
-
-                    var searcher2 = new PrincipalSearcher(principal2);
-
-                    // Uses the same query-by-example as searcher2. userdistinguishedName drives
-                    // the userContext OU filters and stays empty if the user is not found.
-                    var searcherusr = new PrincipalSearcher(principal2);
-
-                    foreach (var result in searcherusr.FindAll())
-                    {
-                        PrinterMapper.userdistinguishedName = result.DistinguishedName;
-
-                        if (Logging == "1") { debug.LogWrite("User distinguished name: " + PrinterMapper.userdistinguishedName, LoggingPath); }
-                    }
-                }
-                catch
-                {
-                    try
-                    {
-                        if (DisplayErrors == "1") { System.Windows.Forms.MessageBox.Show("Error with DC/Domain setting", "PrinterMapper"); }
-                        if (Logging == "1") { debug.LogWrite("Error with DC/Domain Setting: ", LoggingPath); }
-                        if (Logging == "1") { debug.LogWrite("Error with DC/Domain Setting: ", LoggingPath); }
-                        // Exits with code 0 even on failure, so whatever launched the program sees
-                        // success. No printers are touched past this point.
-                        System.Environment.Exit(0);
-                    }
-                    catch (Exception e) { if (Logging == "1") { debug.LogWrite("Error with DC/Domain Setting: ", LoggingPath); } }
-                }
-
-                XmlDocument doc = new XmlDocument();
-
-                try
-                {
-                    // When XMLPathAuthentication is "1", the policy file is fetched with the
-                    // configured username and password, for example from a share or URL that needs
-                    // other credentials. DTDs are ignored.
-                    if (XMLPathAuthentication == "1")
-                    {
-                        string xmlDocument = ConfigurationManager.AppSettings["xmlpath"].ToString();
-                        var xmlResolver = new XmlUrlResolver();
-                        xmlResolver.Credentials = new NetworkCredential(username, password);
-                        var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = xmlResolver };
-                        using (var reader = XmlReader.Create(xmlDocument, settings)) { doc.Load(reader); }
-                    }
-                    else
-                    {
-                        string xmlDocument = ConfigurationManager.AppSettings["xmlpath"].ToString();
-                        // Disables external resolution when the file is loaded under the logon
-                        // identity.
-                        doc.XmlResolver = null;
-                        // The bare name "printers.xml" means the copy in the install folder, under
-                        // the expanded ProgramFiles(x86) path. Any other value is loaded as given.
-                        if (xmlDocument == "printers.xml")
-                        {
-                            // If the load fails, the error is only logged and doc stays empty. The
-                            // loops below then find no printers and nothing is mapped.
-                            try { doc.Load(programfilespath + "\\printer mapper\\" + xmlDocument); }
-                            catch (Exception e) { if (Logging == "1") { debug.LogWrite("Error in XML Path - " + e.ToString(), LoggingPath); } }
-                        }
-                        else
-                        {
-                            try { doc.Load(xmlDocument); }
-                            catch (Exception e) { if (Logging == "1") { debug.LogWrite("Error in XML Path - " + e.ToString(), LoggingPath); } }
-                        }
-                    }
-                }
-                catch (Exception e)
-                {
-                    try
-                    {
-                        if (DisplayErrors == "1") { System.Windows.Forms.MessageBox.Show("Error in XML Path -" + e.ToString(),"PrinterMapper"); }
-                        if (Logging == "1") { debug.LogWrite("Error in XML Path", LoggingPath); }
-                    }
-                    catch
-                    {
-                        if (Logging == "1") { debug.LogWrite("Error in XML Path", LoggingPath); }
-                    }
-                }
-
-                // Runs before the policy is applied, so every non-local printer is removed first
-                // and only the printers the XML grants come back.
-                if (DeleteNetworkPrinters == "1") { DeletePrinters(); }
-
-                // Selects only a top-level element named exactly "Printers", case-sensitive. Any
-                // other root name means no printers are processed.
-                var root = doc.SelectNodes("Printers");
-
-                foreach (var printers in root)
-                {
-                    XmlNodeList nodelist = ((XmlNode)printers).SelectNodes("SharedPrinter");
-
-                    if (nodelist != null)
-                    {
-                        if (Logging == "1") { debug.LogWrite("Traversing XML Shared Printers", LoggingPath); }
-                        foreach (XmlNode printer in nodelist)
-                        {
-                            // The path, default and action attributes are required on Properties.
-                            // If one is missing, the indexer returns null, InnerText throws, and
-                            // the exception is not caught here.
-                            printQueue = printer["Properties"].Attributes["path"].InnerText;
-                            printQueueDefault = printer["Properties"].Attributes["default"].InnerText;
-                            action = printer["Properties"].Attributes["action"].InnerText;
-
-                            if (Logging == "1") { debug.LogWrite("Found printer " + printQueue + " with action " + action, LoggingPath); }
-
-                            // Item-level targeting applies only when Filters is the last child of
-                            // the printer element. A Filters node placed anywhere else is ignored,
-                            // and the printer is processed unconditionally.
-                            if (printer.LastChild.Name == "Filters")
-                            {
-                                if (Logging == "1") { debug.LogWrite("Printer has item level targetting", LoggingPath); }
-
-                                if (FilterCollection(printer.LastChild))
-                                {
-                                    ProcessPrinter();
-                                }
-                            }
-                            else
-                            {
-                                if (Logging == "1") { debug.LogWrite("There are no filter actions proceeding directly", LoggingPath); }
-                                ProcessPrinter();
-                            }
-                        }
-                    }
-                }
-
-                // The second pass handles LocalPrinter entries. Here only the "D" action does
-                // anything: a matching local printer is deleted, and no other action adds or
-                // changes anything.
-                foreach (var printers in root)
-                {
-                    XmlNodeList nodelist = ((XmlNode)printers).SelectNodes("LocalPrinter");
-
-                    foreach (XmlNode printer in nodelist)
-                    {
-                        printQueue = printer["Properties"].Attributes["name"].InnerText;
-                        printQueueDefault = printer["Properties"].Attributes["default"].InnerText;
-                        action = printer["Properties"].Attributes["action"].InnerText;
-
-                        if (printer.LastChild.Name == "Filters")
-                        {
-                            // Unlike SharedPrinter, these filters are not combined with the bool
-                            // attribute. Every filter that matches triggers its own delete, so a
-                            // single match is enough.
-                            foreach (var filteritems in printer.SelectNodes("Filters"))
-                            {
-                                foreach (XmlNode filterOrg in ((XmlNode)filteritems))
-                                {
-                                    if (filterOrg.LocalName == "FilterIpRange")
-                                    {
-                                        ipmin = filterOrg.Attributes["min"].InnerText;
-                                        ipmax = filterOrg.Attributes["max"].InnerText;
-                                        // GetLocalIPAddress uses the first IPv4 address DNS
-                                        // returns for the host. It throws when the host has none.
-                                        if (IPAddressRange.Parse(ipmin + " - " + ipmax).Contains(IPAddress.Parse(GetLocalIPAddress())))
-                                        {
-                                            if (action == "D")
-                                            {
-                                                DeleteLocalPrinter(printQueue);
-                                            }
-                                        }
-                                    }
-
-                                    if (filterOrg.LocalName == "FilterComputer")
-                                    {
-                                        filtername = filterOrg.Attributes["name"].InnerText;
-
-                                        if (filtername.Contains("*"))
-                                        {
-                                            if (Regex.IsMatch(Environment.MachineName, WildCardToRegular(filtername)))
-                                            {
-                                                if (action == "D")
-                                                {
-                                                    DeleteLocalPrinter(printQueue);
-                                                }
-                                            }
-                                        }
-                                        else
-                                        {
-                                            if (filterOrg.Attributes["name"].InnerText == Environment.MachineName)
-                                            {
-                                                if (action == "D")
-                                                {
-                                                    DeleteLocalPrinter(printQueue);
-                                                }
-                                            }
-                                        }
-                                    }
-
-                                    if (filterOrg.LocalName == "FilterOrgUnit")
-                                    {
-                                        directMember = filterOrg.Attributes["directMember"].InnerText;
-
-                                        // The tests here are case-sensitive and compare against
-                                        // the whole computer DN. They differ from FilterOrgUnit,
-                                        // which drops the leading CN and ignores case.
-                                        if ((filterOrg.Attributes["name"].InnerText == distinguishedName && directMember == "1") || (distinguishedName.Contains(filterOrg.Attributes["name"].InnerText) && directMember == "0"))
-                                        {
-                                            if (action == "D")
-                                            {
-                                                DeleteLocalPrinter(printQueue);
-                                            }
-                                        }
-                                    }
-                                }
-                            }
-                        }
-                        else
-                        {
-                            if (action == "D")
-                            {
-                                DeleteLocalPrinter(printQueue);
-                            }
-                        }
-                    }
-                }
+                MapPrinters();
             }
             else
             {
                 if (DisplayErrors == "1") { System.Windows.Forms.MessageBox.Show("License missing or not valid", "PrinterMapper"); }
+            }
+        }
+
+        /// <summary>
+        /// Everything the program does behind the licence check: waits for the site, finds the
+        /// computer and user in AD, loads the policy file and applies its printers.
+        /// </summary>
+        public static void MapPrinters()
+        {
+            // The path is expanded only when it holds a '%', so environment-variable paths
+            // such as %TEMP% can be used in the config.
+            if (LoggingPath.Contains("%")) { LoggingPath = System.Environment.ExpandEnvironmentVariables(LoggingPath); }
+
+            debug = new LogWriter("\r\nPrinterMapper Started", LoggingPath);
+
+            // The outer loop always ends after one pass, because NetworkFullyAvailable is set
+            // true unconditionally at the end of it. Only the inner site loop actually waits.
+            while (NetworkFullyAvailable != true)
+            {
+                if (WaitForSite == "1")
+                {
+                    if (Logging == "1") { debug.LogWrite("Waiting for AD", LoggingPath); }
+                    // Polls once a second until the computer's AD site can be resolved. There
+                    // is no upper limit, so logon is held for as long as AD cannot be reached.
+                    while (SiteAvailable != true)
+                    {
+                        try
+                        {
+                            site = ActiveDirectorySite.GetComputerSite();
+                            // A returned site with an empty name is treated as not yet
+                            // available. In that case no sleep happens, so the loop retries
+                            // immediately.
+                            if (site.Name != "")
+                            {
+                                SiteAvailable = true;
+                                if (Logging == "1") { debug.LogWrite("AD Available", LoggingPath); }
+                            }
+                        }
+                        catch
+                        {
+                            if (Logging == "1") { debug.LogWrite("Waiting for Site", LoggingPath); }
+                            Thread.Sleep(1000);
+                        }
+                    }
+                }
+                NetworkFullyAvailable = true;
+            }
+
+            PrincipalContext context;
+
+            try
+            {
+                // Explicit credentials are used only when either Username or Password is set.
+                // When both are empty, the context runs under the current logon identity.
+                if (username == "" && password == "")
+                {
+                    context = new PrincipalContext(ContextType.Domain, PrinterMapper.DC, PrinterMapper.Domain);
+                }
+                else
+                {
+                    context = new PrincipalContext(ContextType.Domain, PrinterMapper.DC, PrinterMapper.Domain, username, password);
+                }
+
+                var principal = new ComputerPrincipal(context)
+                {
+                    Name = Environment.MachineName
+                };
+
+                var searcher = new PrincipalSearcher(principal);
+
+                // If the search returns several matches, the last one wins. If it returns
+                // none, distinguishedName stays empty, and every OU filter then fails to
+                // match.
+                foreach (var result in searcher.FindAll())
+                {
+                    PrinterMapper.distinguishedName = result.DistinguishedName;
+
+                    if (Logging == "1") { debug.LogWrite("distinguished name: " + PrinterMapper.distinguishedName, LoggingPath); }
+                    // GetHostEntry("") resolves the local host. The FQDN it returns is the
+                    // same value FilterComputer compares against for type DNS.
+                    if (Logging == "1") { debug.LogWrite("DNS Name: " + System.Net.Dns.GetHostEntry("").HostName, LoggingPath); }
+                }
+
+                var principal2 = new UserPrincipal(context)
+                {
+                    Name = Environment.UserName
+                };
+
+                var searcher2 = new PrincipalSearcher(principal2);
+
+                // Uses the same query-by-example as searcher2. userdistinguishedName drives
+                // the userContext OU filters and stays empty if the user is not found.
+                var searcherusr = new PrincipalSearcher(principal2);
+
+                foreach (var result in searcherusr.FindAll())
+                {
+                    PrinterMapper.userdistinguishedName = result.DistinguishedName;
+
+                    if (Logging == "1") { debug.LogWrite("User distinguished name: " + PrinterMapper.userdistinguishedName, LoggingPath); }
+                }
+            }
+            catch
+            {
+                try
+                {
+                    if (DisplayErrors == "1") { System.Windows.Forms.MessageBox.Show("Error with DC/Domain setting", "PrinterMapper"); }
+                    if (Logging == "1") { debug.LogWrite("Error with DC/Domain Setting: ", LoggingPath); }
+                    if (Logging == "1") { debug.LogWrite("Error with DC/Domain Setting: ", LoggingPath); }
+                    // Exits with code 0 even on failure, so whatever launched the program sees
+                    // success. No printers are touched past this point.
+                    System.Environment.Exit(0);
+                }
+                catch (Exception e) { if (Logging == "1") { debug.LogWrite("Error with DC/Domain Setting: ", LoggingPath); } }
+            }
+
+            XmlDocument doc = new XmlDocument();
+
+            try
+            {
+                // When XMLPathAuthentication is "1", the policy file is fetched with the
+                // configured username and password, for example from a share or URL that needs
+                // other credentials. DTDs are ignored.
+                if (XMLPathAuthentication == "1")
+                {
+                    string xmlDocument = ConfigurationManager.AppSettings["xmlpath"].ToString();
+                    var xmlResolver = new XmlUrlResolver();
+                    xmlResolver.Credentials = new NetworkCredential(username, password);
+                    var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = xmlResolver };
+                    using (var reader = XmlReader.Create(xmlDocument, settings)) { doc.Load(reader); }
+                }
+                else
+                {
+                    string xmlDocument = ConfigurationManager.AppSettings["xmlpath"].ToString();
+                    // Disables external resolution when the file is loaded under the logon
+                    // identity.
+                    doc.XmlResolver = null;
+                    // The bare name "printers.xml" means the copy in the install folder, under
+                    // the expanded ProgramFiles(x86) path. Any other value is loaded as given.
+                    if (xmlDocument == "printers.xml")
+                    {
+                        // If the load fails, the error is only logged and doc stays empty. The
+                        // loops below then find no printers and nothing is mapped.
+                        try { doc.Load(programfilespath + "\\printer mapper\\" + xmlDocument); }
+                        catch (Exception e) { if (Logging == "1") { debug.LogWrite("Error in XML Path - " + e.ToString(), LoggingPath); } }
+                    }
+                    else
+                    {
+                        try { doc.Load(xmlDocument); }
+                        catch (Exception e) { if (Logging == "1") { debug.LogWrite("Error in XML Path - " + e.ToString(), LoggingPath); } }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                try
+                {
+                    if (DisplayErrors == "1") { System.Windows.Forms.MessageBox.Show("Error in XML Path -" + e.ToString(),"PrinterMapper"); }
+                    if (Logging == "1") { debug.LogWrite("Error in XML Path", LoggingPath); }
+                }
+                catch
+                {
+                    if (Logging == "1") { debug.LogWrite("Error in XML Path", LoggingPath); }
+                }
+            }
+
+            // Runs before the policy is applied, so every non-local printer is removed first
+            // and only the printers the XML grants come back.
+            if (DeleteNetworkPrinters == "1") { DeletePrinters(); }
+
+            // Selects only a top-level element named exactly "Printers", case-sensitive. Any
+            // other root name means no printers are processed.
+            var root = doc.SelectNodes("Printers");
+
+            foreach (var printers in root)
+            {
+                XmlNodeList nodelist = ((XmlNode)printers).SelectNodes("SharedPrinter");
+
+                if (nodelist != null)
+                {
+                    if (Logging == "1") { debug.LogWrite("Traversing XML Shared Printers", LoggingPath); }
+                    foreach (XmlNode printer in nodelist)
+                    {
+                        // The path, default and action attributes are required on Properties.
+                        // If one is missing, the indexer returns null, InnerText throws, and
+                        // the exception is not caught here.
+                        printQueue = printer["Properties"].Attributes["path"].InnerText;
+                        printQueueDefault = printer["Properties"].Attributes["default"].InnerText;
+                        action = printer["Properties"].Attributes["action"].InnerText;
+
+                        if (Logging == "1") { debug.LogWrite("Found printer " + printQueue + " with action " + action, LoggingPath); }
+
+                        // Item-level targeting applies only when Filters is the last child of
+                        // the printer element. A Filters node placed anywhere else is ignored,
+                        // and the printer is processed unconditionally.
+                        if (printer.LastChild.Name == "Filters")
+                        {
+                            if (Logging == "1") { debug.LogWrite("Printer has item level targetting", LoggingPath); }
+
+                            if (FilterCollection(printer.LastChild))
+                            {
+                                ProcessPrinter();
+                            }
+                        }
+                        else
+                        {
+                            if (Logging == "1") { debug.LogWrite("There are no filter actions proceeding directly", LoggingPath); }
+                            ProcessPrinter();
+                        }
+                    }
+                }
+            }
+
+            // The second pass handles LocalPrinter entries. Here only the "D" action does
+            // anything: a matching local printer is deleted, and no other action adds or
+            // changes anything.
+            foreach (var printers in root)
+            {
+                XmlNodeList nodelist = ((XmlNode)printers).SelectNodes("LocalPrinter");
+
+                foreach (XmlNode printer in nodelist)
+                {
+                    printQueue = printer["Properties"].Attributes["name"].InnerText;
+                    printQueueDefault = printer["Properties"].Attributes["default"].InnerText;
+                    action = printer["Properties"].Attributes["action"].InnerText;
+
+                    if (printer.LastChild.Name == "Filters")
+                    {
+                        // Unlike SharedPrinter, these filters are not combined with the bool
+                        // attribute. Every filter that matches triggers its own delete, so a
+                        // single match is enough.
+                        foreach (var filteritems in printer.SelectNodes("Filters"))
+                        {
+                            foreach (XmlNode filterOrg in ((XmlNode)filteritems))
+                            {
+                                if (filterOrg.LocalName == "FilterIpRange")
+                                {
+                                    ipmin = filterOrg.Attributes["min"].InnerText;
+                                    ipmax = filterOrg.Attributes["max"].InnerText;
+                                    // GetLocalIPAddress uses the first IPv4 address DNS
+                                    // returns for the host. It throws when the host has none.
+                                    if (IPAddressRange.Parse(ipmin + " - " + ipmax).Contains(IPAddress.Parse(GetLocalIPAddress())))
+                                    {
+                                        if (action == "D")
+                                        {
+                                            DeleteLocalPrinter(printQueue);
+                                        }
+                                    }
+                                }
+
+                                if (filterOrg.LocalName == "FilterComputer")
+                                {
+                                    filtername = filterOrg.Attributes["name"].InnerText;
+
+                                    if (filtername.Contains("*"))
+                                    {
+                                        if (Regex.IsMatch(Environment.MachineName, WildCardToRegular(filtername)))
+                                        {
+                                            if (action == "D")
+                                            {
+                                                DeleteLocalPrinter(printQueue);
+                                            }
+                                        }
+                                    }
+                                    else
+                                    {
+                                        if (filterOrg.Attributes["name"].InnerText == Environment.MachineName)
+                                        {
+                                            if (action == "D")
+                                            {
+                                                DeleteLocalPrinter(printQueue);
+                                            }
+                                        }
+                                    }
+                                }
+
+                                if (filterOrg.LocalName == "FilterOrgUnit")
+                                {
+                                    directMember = filterOrg.Attributes["directMember"].InnerText;
+
+                                    // The tests here are case-sensitive and compare against
+                                    // the whole computer DN. They differ from FilterOrgUnit,
+                                    // which drops the leading CN and ignores case.
+                                    if ((filterOrg.Attributes["name"].InnerText == distinguishedName && directMember == "1") || (distinguishedName.Contains(filterOrg.Attributes["name"].InnerText) && directMember == "0"))
+                                    {
+                                        if (action == "D")
+                                        {
+                                            DeleteLocalPrinter(printQueue);
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                    else
+                    {
+                        if (action == "D")
+                        {
+                            DeleteLocalPrinter(printQueue);
+                        }
+                    }
+                }
             }
         }
        
