@@ -414,8 +414,8 @@ namespace DraleRia
             {
                 result = true;
 
-                // Unknown element names, including FilterIpRange, are not evaluated, and the
-                // running result passes through them unchanged.
+                // Unknown element names are not evaluated, and the running result passes through
+                // them unchanged.
                 for (XmlNode node = filterOrg.FirstChild; node != null; node = node.NextSibling)
                 {
                     if ((node.Attributes["bool"].InnerText == "OR") || (node.Attributes["bool"].InnerText == "AND" && result == true))
@@ -447,6 +447,10 @@ namespace DraleRia
                         else if (node.LocalName == "FilterUser")
                         {
                             result = FilterUser(node.Attributes["name"].InnerText, node);
+                        }
+                        else if (node.LocalName == "FilterIpRange")
+                        {
+                            result = FilterIPRange(node.Attributes["min"].InnerText, node);
                         }
                     }
 
