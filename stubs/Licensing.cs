@@ -20,7 +20,7 @@ namespace Portable.Licensing
 
     public class License
     {
-        internal readonly XElement xml;
+        private readonly XElement xml;
 
         private License(XElement xml)
         {
