@@ -36,10 +36,15 @@ namespace System.Management
             File.WriteAllLines(StorePath, printers.Select(p => p.Name + "\t" + p.Local + "\t" + p.Default));
         }
 
+        public static Printer Find(List<Printer> printers, string name)
+        {
+            return printers.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
+        }
+
         public static void Change(string name, Action<List<Printer>, Printer> change)
         {
             var printers = Load();
-            var printer = printers.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
+            var printer = Find(printers, name);
             if (printer == null)
             {
                 throw new InvalidOperationException("Not found");
@@ -144,7 +149,7 @@ namespace System.Management
             var printers = Printer.Load();
             var result = new ManagementBaseObject();
             result.SetPropertyValue("ReturnValue", 1801u);
-            if (Regex.IsMatch(name, @"^\\\\[^\\]+\\[^\\]+$") && !printers.Any(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)))
+            if (Regex.IsMatch(name, @"^\\\\[^\\]+\\[^\\]+$") && Printer.Find(printers, name) == null)
             {
                 printers.Add(new Printer { Name = name });
                 Printer.Save(printers);
