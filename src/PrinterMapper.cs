@@ -237,7 +237,7 @@ namespace DraleRia
                     if (xmlDocument == "printers.xml")
                     {
                         // If the load fails, the error is only logged and doc stays empty. The
-                        // loops below then find no printers and nothing is mapped.
+                        // loops below then find no printers and nothing is mapped or deleted.
                         try { doc.Load(programfilespath + "\\printer mapper\\" + xmlDocument); }
                         catch (Exception e) { if (Logging == "1") { debug.LogWrite("Error in XML Path - " + e.ToString(), LoggingPath); } }
                     }
@@ -262,8 +262,9 @@ namespace DraleRia
             }
 
             // Runs before the policy is applied, so every non-local printer is removed first
-            // and only the printers the XML grants come back.
-            if (DeleteNetworkPrinters == "1") { DeletePrinters(); }
+            // and only the printers the XML grants come back. A policy file that did not load
+            // leaves the network printers in place.
+            if (DeleteNetworkPrinters == "1" && doc.DocumentElement != null) { DeletePrinters(); }
 
             // Selects only a top-level element named exactly "Printers", case-sensitive. Any
             // other root name means no printers are processed.

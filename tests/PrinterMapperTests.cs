@@ -155,6 +155,11 @@ namespace DraleRia.Tests
         public void DeleteNetworkPrintersClearsNetworkPrintersBeforeThePolicy()
         {
             PrinterMapper.DeleteNetworkPrinters = "1";
+            File.WriteAllText(Path.Combine(Dir, "printers.xml"), "<Printers><SharedPrinter>");
+            File.WriteAllText(Store, "\\\\srv\\kept\tFalse\tTrue\n");
+            PrinterMapper.MapPrinters();
+            Assert.Equal("\\\\srv\\kept\tFalse\tTrue\n", File.ReadAllText(Store));
+
             var store = Map(Shared(@"\\srv\granted"), "\\\\srv\\stale\tFalse\tTrue", "Local\tTrue\tFalse");
 
             Assert.Equal(new[] { "Local\tTrue\tFalse", "\\\\srv\\granted\tFalse\tFalse" }, store);
