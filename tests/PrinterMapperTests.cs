@@ -126,6 +126,7 @@ namespace DraleRia.Tests
                 Shared(@"\\srv\userou", ou("OU=Staff,DC=example,DC=local", "1", "1")) +
                 Shared(@"\\srv\site", site) +
                 Shared(@"\\srv\iprange", "<FilterIpRange bool='AND' not='0' min='" + ip + "' max='" + ip + "' />") +
+                Shared(@"\\srv\outofrange", "<FilterIpRange bool='AND' not='0' min='0.0.0.1' max='0.0.0.2' />") +
                 Shared(@"\\srv\skippedand", computer("NOT-" + Machine) + site) +
                 Shared(@"\\srv\nested", computer("NOT-" + Machine) + "<FilterCollection bool='OR' not='0'>" + site + user + "</FilterCollection>") +
                 Shared(@"\\srv\firsttrue", computer(Machine) + site.Replace("AND", "OR") + group("Other", "1")) +
