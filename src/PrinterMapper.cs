@@ -376,10 +376,9 @@ namespace DraleRia
                                 {
                                     directMember = filterOrg.Attributes["directMember"].InnerText;
 
-                                    // The tests here are case-sensitive and compare against
-                                    // the whole computer DN. They differ from FilterOrgUnit,
-                                    // which drops the leading CN and ignores case.
-                                    if ((filterOrg.Attributes["name"].InnerText == distinguishedName && directMember == "1") || (distinguishedName.Contains(filterOrg.Attributes["name"].InnerText) && directMember == "0"))
+                                    // The tests here are case-sensitive. Like FilterOrgUnit,
+                                    // directMember "1" compares against the parent container.
+                                    if ((filterOrg.Attributes["name"].InnerText == truncateStringAfterChar(distinguishedName, ',') && directMember == "1") || (distinguishedName.Contains(filterOrg.Attributes["name"].InnerText) && directMember == "0"))
                                     {
                                         if (action == "D")
                                         {

@@ -144,8 +144,8 @@ namespace DraleRia.Tests
             var store = Map(
                 LocalPrinter("InRange", "<FilterIpRange bool='AND' min='" + ip + "' max='" + ip + "' />") +
                 LocalPrinter("ThisComputer", "<FilterComputer bool='AND' name='" + Machine + "' />") +
-                LocalPrinter("ThisOu", "<FilterOrgUnit bool='AND' name='" + ComputerDn + "' directMember='1' />") +
-                LocalPrinter("NoMatch", "<FilterIpRange bool='AND' min='0.0.0.1' max='0.0.0.2' /><FilterComputer bool='AND' name='NOT-" + Machine + "' /><FilterOrgUnit bool='AND' name='OU=Lab,OU=Site1,DC=example,DC=local' directMember='1' />") +
+                LocalPrinter("ThisOu", "<FilterOrgUnit bool='AND' name='OU=Lab,OU=Site1,DC=example,DC=local' directMember='1' />") +
+                LocalPrinter("NoMatch", "<FilterIpRange bool='AND' min='0.0.0.1' max='0.0.0.2' /><FilterComputer bool='AND' name='NOT-" + Machine + "' /><FilterOrgUnit bool='AND' name='OU=Site1,DC=example,DC=local' directMember='1' />") +
                 LocalPrinter("NoFilters"),
                 "InRange\tTrue\tFalse", "ThisComputer\tTrue\tFalse", "ThisOu\tTrue\tFalse", "NoMatch\tTrue\tTrue", "NoFilters\tTrue\tFalse");
 
