@@ -408,12 +408,10 @@ namespace DraleRia
         /// </summary>
         private static bool FilterCollection(XmlNode filterOrg)
         {
-            // An empty collection returns the shared result field unchanged, which is whatever the
-            // last evaluation left. It does not return a fixed value.
+            // An empty collection matches.
+            result = true;
             if (filterOrg.HasChildNodes)
             {
-                result = true;
-
                 // Unknown element names are not evaluated, and the running result passes through
                 // them unchanged.
                 for (XmlNode node = filterOrg.FirstChild; node != null; node = node.NextSibling)
