@@ -156,10 +156,7 @@ namespace DraleRia.Tests
         public void DeleteNetworkPrintersClearsNetworkPrintersBeforeThePolicy()
         {
             PrinterMapper.DeleteNetworkPrinters = "1";
-            File.WriteAllText(Path.Combine(Dir, "printers.xml"), "<Printers><SharedPrinter>");
-            File.WriteAllText(Store, "\\\\srv\\kept\tFalse\tTrue\n");
-            PrinterMapper.MapPrinters();
-            Assert.Equal("\\\\srv\\kept\tFalse\tTrue\n", File.ReadAllText(Store));
+            Assert.Equal(new[] { "\\\\srv\\kept\tFalse\tTrue" }, Map("<SharedPrinter>", "\\\\srv\\kept\tFalse\tTrue"));
 
             var store = Map(Shared(@"\\srv\granted"), "\\\\srv\\stale\tFalse\tTrue", "Local\tTrue\tFalse");
 
