@@ -184,10 +184,8 @@ namespace DraleRia
                     Name = Environment.UserName
                 };
 
-                var searcher2 = new PrincipalSearcher(principal2);
-
-                // Uses the same query-by-example as searcher2. userdistinguishedName drives
-                // the userContext OU filters and stays empty if the user is not found.
+                // userdistinguishedName drives the userContext OU filters and stays empty if
+                // the user is not found.
                 var searcherusr = new PrincipalSearcher(principal2);
 
                 foreach (var result in searcherusr.FindAll())
@@ -950,7 +948,7 @@ namespace DraleRia
                 //Sets the values to the arguements
                 inPar.SetPropertyValue("Name", sPrinterName); //Network Printer server/printername
                 //Executes the defined Method
-                ManagementBaseObject res = oMc.InvokeMethod("AddPrinterConnection", inPar, null);
+                oMc.InvokeMethod("AddPrinterConnection", inPar, null);
                 return true;
             }
             /*Eats the exception if the printer name already exists*/
